@@ -1,5 +1,8 @@
+using System;
+using System.Globalization;
 using System.IO;
 using System.Reflection;
+using UnityEngine;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -26,6 +29,18 @@ namespace RecoveryFleet.Tests
             loaded = Settings.Load();
             Assert.Equal(6, loaded.boats);
             Assert.Equal(800f, loaded.spawn);
+        }
+
+        [Fact]
+        public void ResetAfterEditsBringsBackTheDefaultsFile()
+        {
+            Engine.Reset();
+            FlightFleet fleet = new GameObject("Fleet").AddComponent<FlightFleet>();
+            fleet.Options.boats = 5; fleet.Options.mute = true; fleet.Options.airOrbit = 200;
+            fleet.ResetSettings();
+            ConfigNode defaults = ConfigNode.Load(Path.Combine(Settings.Folder, "Defaults.cfg")).GetNode("RECOVERY_FLEET");
+            foreach (FieldInfo field in typeof(Settings).GetFields(BindingFlags.Instance | BindingFlags.Public))
+                Assert.Equal(defaults.GetValue(field.Name), Convert.ToString(field.GetValue(fleet.Options), CultureInfo.InvariantCulture));
         }
     }
 }
