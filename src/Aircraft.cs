@@ -270,7 +270,7 @@ namespace RecoveryFleet
         /// node is separate.
         /// </summary>
         internal ConfigNode Incident;
-        private static readonly GameScenes[] Scenes;
+        private static readonly GameScenes[] Scenes = { GameScenes.FLIGHT, GameScenes.SPACECENTER, GameScenes.TRACKSTATION, GameScenes.EDITOR };
         /// <summary>
         /// Stored as repeated "seen" values in Guid "D" format.
         /// </summary>
