@@ -5,6 +5,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using StbImageSharp;
 
@@ -51,6 +52,7 @@ namespace UnityEngine
             return component;
         }
         public T GetComponent<T>() where T : Component => (T)components.Find(c => c is T);
+        public T[] GetComponents<T>() where T : Component => components.OfType<T>().ToArray();
         internal override void OnDestroyed()
         {
             foreach (Component component in components.ToArray()) Destroy(component);
