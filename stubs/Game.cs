@@ -16,7 +16,7 @@ public static class KSPUtil
     public static string ApplicationRootPath => AppContext.BaseDirectory;
 }
 
-public enum GameScenes { LOADING, LOADINGBUFFER, MAINMENU, SETTINGS, CREDITS, SPACECENTER, EDITOR, FLIGHT, TRACKSTATION, PSYSTEM }
+public enum GameScenes { LOADING, SPACECENTER, EDITOR, FLIGHT, TRACKSTATION }
 
 /// <summary>A sphere: latitude and longitude in degrees, longitude 0 along +x, latitude 90 along +y.</summary>
 public class CelestialBody
@@ -46,12 +46,12 @@ public class PQS
     public double GetSurfaceHeight(Vector3d radialVector) => radius + terrainHeight(radialVector);
 }
 
-public enum VesselType { Ship, Probe, Debris, SpaceObject, Unknown, EVA, Flag, DroppedPart }
+public enum VesselType { Ship, Debris, SpaceObject, Unknown, EVA, Flag, DroppedPart }
 
 public class Vessel
 {
-    public enum State { INACTIVE, ACTIVE, DEAD }
-    public enum Situations { LANDED, SPLASHED, PRELAUNCH, FLYING, SUB_ORBITAL, ORBITING, ESCAPING, DOCKED }
+    public enum State { ACTIVE, DEAD }
+    public enum Situations { LANDED, SPLASHED, FLYING, SUB_ORBITAL }
     public Guid id = Guid.NewGuid();
     public CelestialBody mainBody;
     public double latitude, longitude, altitude, srfSpeed, verticalSpeed, missionTime;
@@ -155,18 +155,15 @@ public class GameDatabase
 [AttributeUsage(AttributeTargets.Class)]
 public class KSPAddon : Attribute
 {
-    public enum Startup { Instantly, MainMenu, Settings, SpaceCentre, EditorAny, Flight, TrackingStation }
+    public enum Startup { Flight }
     public readonly Startup startup;
-    public readonly bool once;
-    public KSPAddon(Startup startup, bool once) { this.startup = startup; this.once = once; }
+    public KSPAddon(Startup startup, bool once) { this.startup = startup; }
 }
 
 [Flags]
 public enum ScenarioCreationOptions
 {
-    None = 0, AddToNewSandboxGames = 1, AddToExistingSandboxGames = 2, AddToAllSandboxGames = 3,
-    AddToNewScienceSandboxGames = 4, AddToExistingScienceSandboxGames = 8, AddToAllScienceSandboxGames = 12,
-    RemoveFromSandboxGames = 16, RemoveFromScienceSandboxGames = 32, RemoveFromCareerGames = 64
+    AddToAllSandboxGames = 3, AddToAllScienceSandboxGames = 12, RemoveFromScienceSandboxGames = 32, RemoveFromCareerGames = 64
 }
 
 [AttributeUsage(AttributeTargets.Class)]
@@ -273,7 +270,7 @@ namespace KSP.UI.Screens
     public class ApplicationLauncher
     {
         [Flags]
-        public enum AppScenes { NEVER = 0, SPACECENTER = 1, FLIGHT = 2, MAPVIEW = 4, VAB = 8, SPH = 16, TRACKSTATION = 32 }
+        public enum AppScenes { FLIGHT = 2, MAPVIEW = 4 }
         public static bool Ready;
         public static ApplicationLauncher Instance;
         public readonly List<ApplicationLauncherButton> Buttons = new List<ApplicationLauncherButton>();

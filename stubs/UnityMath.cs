@@ -39,7 +39,6 @@ namespace UnityEngine
             Vector2 d = target - current; float m = d.magnitude;
             return m <= maxDelta || m == 0 ? target : current + d / m * maxDelta;
         }
-        public override string ToString() => $"({x:F2}, {y:F2})";
     }
 
     public struct Vector3
@@ -69,7 +68,6 @@ namespace UnityEngine
             float sq = normal.sqrMagnitude;
             return sq < 1e-15f ? vector : vector - normal * (Dot(vector, normal) / sq);
         }
-        public override string ToString() => $"({x:F2}, {y:F2}, {z:F2})";
     }
 
     public struct Vector4

@@ -140,8 +140,8 @@ namespace UnityEngine
     public enum TextureFormat { RGBA32 = 4 }
     public enum TextureWrapMode { Repeat, Clamp }
     public enum MeshTopology { Triangles = 0 }
-    public enum ColorSpace { Uninitialized = -1, Gamma = 0, Linear = 1 }
-    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
+    public enum ColorSpace { Gamma, Linear }
+    public enum AudioRolloffMode { Logarithmic }
 
     public static class QualitySettings
     {
@@ -157,12 +157,11 @@ namespace UnityEngine
         public Color32[] colors32 { get; set; }
         public int[] triangles { get; private set; }
         public Bounds bounds { get; set; }
-        public bool isReadable { get; private set; } = true;
         public void MarkDynamic() { }
         public void SetTriangles(int[] value, int submesh, bool calculateBounds) => triangles = (int[])value.Clone();
         public void SetIndices(int[] indices, int start, int length, MeshTopology topology, int submesh, bool calculateBounds)
             { triangles = new int[length]; Array.Copy(indices, start, triangles, 0, length); }
-        public void UploadMeshData(bool markNoLongerReadable) => isReadable = !markNoLongerReadable;
+        public void UploadMeshData(bool markNoLongerReadable) { }
     }
 
     public sealed class Shader : Object
@@ -187,7 +186,6 @@ namespace UnityEngine
         public void SetInt(string key, int value) => properties[key] = (float)value;
         public void SetColor(string key, Color value) => properties[key] = value;
         public void SetTexture(string key, Texture value) => properties[key] = value;
-        public float GetFloat(string key) => properties.TryGetValue(key, out object v) ? (float)v : 0;
         public Color GetColor(string key) => properties.TryGetValue(key, out object v) ? (Color)v : new Color(1, 1, 1);
         public Texture GetTexture(string key) => properties.TryGetValue(key, out object v) ? (Texture)v : null;
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
@@ -299,9 +297,9 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { Off, On }
     public enum LightProbeUsage { Off, BlendProbes }
-    public enum ReflectionProbeUsage { Off, BlendProbes, BlendProbesAndSkybox, Simple }
-    public enum CullMode { Off, Front, Back }
-    public enum BlendMode { Zero, One, DstColor, SrcColor, OneMinusDstColor, SrcAlpha, OneMinusSrcColor, DstAlpha, OneMinusDstAlpha, SrcAlphaSaturate, OneMinusSrcAlpha }
+    public enum ReflectionProbeUsage { Off, BlendProbes }
+    public enum CullMode { Off }
+    public enum BlendMode { One = 1, OneMinusSrcAlpha = 10 }
 }
