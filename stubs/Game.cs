@@ -169,9 +169,7 @@ public enum ScenarioCreationOptions
 [AttributeUsage(AttributeTargets.Class)]
 public class KSPScenario : Attribute
 {
-    public readonly ScenarioCreationOptions createOptions;
-    public readonly GameScenes[] tgtScenes;
-    public KSPScenario(ScenarioCreationOptions createOptions, params GameScenes[] tgtScenes) { this.createOptions = createOptions; this.tgtScenes = tgtScenes; }
+    public KSPScenario(ScenarioCreationOptions createOptions, params GameScenes[] tgtScenes) { }
 }
 
 public abstract class ScenarioModule : MonoBehaviour

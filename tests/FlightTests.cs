@@ -116,12 +116,16 @@ namespace RecoveryFleet.Tests
                 // Stations: the tug at tugStop, a boat at capsule radius 1 + boatStop + 5.3 x boatScale.
                 Assert.InRange((ship.Point - target).magnitude - (ship.Tug ? 150 : 11.468f), -1.4f, 1.4f);
             }
+            // Parked ships still rock on the waves.
+            Transform model = operation.Ships[1].Get<Transform>("model");
+            Quaternion rocking = model.localRotation;
             MapView.MapIsEnabled = true;
             Engine.Step(.02f);
             Assert.All(operation.Ships.Take(operation.Count), ship => Assert.False(ship.Get<GameObject>("instance").activeSelf));
             MapView.MapIsEnabled = false;
             Engine.Step(.02f);
             Assert.All(operation.Ships.Take(operation.Count), ship => Assert.True(ship.Get<GameObject>("instance").activeSelf));
+            Assert.NotEqual(rocking, model.localRotation);
         }
 
         [Fact]

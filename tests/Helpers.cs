@@ -14,8 +14,9 @@ namespace RecoveryFleet.Tests
 
         internal static World Start(Action<Settings> configure = null)
         {
-            if (File.Exists(UserFile)) File.Delete(UserFile);
+            // After the world: resetting it closes the last test's window, which saves its edits.
             var world = new World();
+            if (File.Exists(UserFile)) File.Delete(UserFile);
             World.StartAddOn();
             configure?.Invoke(FlightFleet.Live.Options);
             return world;
