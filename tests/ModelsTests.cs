@@ -69,19 +69,19 @@ namespace RecoveryFleet.Tests
 
         public static IEnumerable<object[]> Malformed() => new[]
         {
-            new object[] { "header", Rfmesh(header: 0x12345678) },
-            new object[] { "no materials", Rfmesh(new (int, int, int, int, float)[0]) },
-            new object[] { "65 sections", Rfmesh(sectionCount: 65) },
-            new object[] { "flag bit 4", Rfmesh(flags: 4) },
-            new object[] { "material index", Rfmesh(materialIndex: 1) },
-            new object[] { "rotor 3", Rfmesh(rotor: 3) },
-            new object[] { "vertex index", Rfmesh(lastIndex: 3) },
-            new object[] { "bytes left over", Rfmesh(extra: 1) },
+            new object[] { Rfmesh(header: 0x12345678) }, // header
+            new object[] { Rfmesh(new (int, int, int, int, float)[0]) }, // no materials
+            new object[] { Rfmesh(sectionCount: 65) }, // 65 sections
+            new object[] { Rfmesh(flags: 4) }, // flag bit 4
+            new object[] { Rfmesh(materialIndex: 1) }, // material index
+            new object[] { Rfmesh(rotor: 3) }, // rotor 3
+            new object[] { Rfmesh(lastIndex: 3) }, // vertex index
+            new object[] { Rfmesh(extra: 1) }, // bytes left over
         };
 
         [Theory]
         [MemberData(nameof(Malformed))]
-        public void MalformedModelsAreRejected(string fault, byte[] file)
+        public void MalformedModelsAreRejected(byte[] file)
         {
             Helpers.WithFiles(() => Assert.Throws<InvalidDataException>(() => new Models().Get(true)), (TowFile, file));
         }
