@@ -163,13 +163,15 @@ public class KSPAddon : Attribute
 [Flags]
 public enum ScenarioCreationOptions
 {
-    AddToAllSandboxGames = 3, AddToAllScienceSandboxGames = 12, RemoveFromScienceSandboxGames = 32, RemoveFromCareerGames = 64
+    AddToAllSandboxGames = 3, AddToAllScienceSandboxGames = 12, RemoveFromScienceSandboxGames = 32, RemoveFromCareerGames = 64,
+    AddToAllCareerGames = 384
 }
 
 [AttributeUsage(AttributeTargets.Class)]
 public class KSPScenario : Attribute
 {
-    public KSPScenario(ScenarioCreationOptions createOptions, params GameScenes[] tgtScenes) { }
+    public readonly ScenarioCreationOptions createOptions;
+    public KSPScenario(ScenarioCreationOptions createOptions, params GameScenes[] tgtScenes) { this.createOptions = createOptions; }
 }
 
 public abstract class ScenarioModule : MonoBehaviour
@@ -201,17 +203,30 @@ public static class ScenarioRunner
 
 public class Game
 {
+    public enum Modes { SANDBOX, CAREER, SCIENCE_SANDBOX }
+    public Modes Mode;
     public List<ProtoScenarioModule> scenarios = new List<ProtoScenarioModule>();
     public Game() { }
-    /// <summary>A game from a save: one proto a SCENARIO node, its modules not yet created.</summary>
+    /// <summary>
+    /// A game from a save: one proto a SCENARIO node, its modules not yet created, less the modules
+    /// whose KSPScenario removes them from games of the save's mode.
+    /// </summary>
     public Game(ConfigNode save)
     {
+        Enum.TryParse(save.GetValue("Mode"), out Mode);
         foreach (ConfigNode node in save.GetNodes("SCENARIO"))
-            scenarios.Add(new ProtoScenarioModule
+            if (!Removed(node.GetValue("name"))) scenarios.Add(new ProtoScenarioModule
             {
                 moduleName = node.GetValue("name"), node = node.CreateCopy(),
                 targetScenes = node.GetValues("scene").Select(s => (GameScenes)Enum.Parse(typeof(GameScenes), s)).ToList()
             });
+    }
+    private bool Removed(string moduleName)
+    {
+        Type type = AppDomain.CurrentDomain.GetAssemblies().Select(a => a.GetType(moduleName)).FirstOrDefault(t => t != null);
+        var options = ((KSPScenario)type?.GetCustomAttributes(typeof(KSPScenario), false).FirstOrDefault())?.createOptions ?? 0;
+        return Mode == Modes.CAREER && options.HasFlag(ScenarioCreationOptions.RemoveFromCareerGames)
+            || Mode == Modes.SCIENCE_SANDBOX && options.HasFlag(ScenarioCreationOptions.RemoveFromScienceSandboxGames);
     }
     /// <summary>Keeps one proto a module type, adding the target scenes it lacks.</summary>
     public ProtoScenarioModule AddProtoScenarioModule(Type type, params GameScenes[] scenes)
@@ -225,6 +240,7 @@ public class Game
     public ConfigNode Save()
     {
         var save = new ConfigNode("GAME");
+        save.AddValue("Mode", Mode);
         foreach (ProtoScenarioModule proto in scenarios)
         {
             ConfigNode node = save.AddNode(new ConfigNode("SCENARIO"));
