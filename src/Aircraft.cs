@@ -260,8 +260,8 @@ namespace RecoveryFleet
     /// <summary>
     /// Loaded in the flight, space center, tracking station and editor scenes.
     /// </summary>
-    [KSPScenario(ScenarioCreationOptions.AddToAllSandboxGames | ScenarioCreationOptions.RemoveFromScienceSandboxGames
-        | ScenarioCreationOptions.AddToAllScienceSandboxGames | ScenarioCreationOptions.RemoveFromCareerGames,
+    [KSPScenario(ScenarioCreationOptions.AddToAllSandboxGames
+        | ScenarioCreationOptions.AddToAllScienceSandboxGames | ScenarioCreationOptions.AddToAllCareerGames,
         GameScenes.FLIGHT, GameScenes.SPACECENTER, GameScenes.TRACKSTATION, GameScenes.EDITOR)]
     public sealed class FleetSave : ScenarioModule
     {

@@ -79,10 +79,14 @@ namespace RecoveryFleet.Tests
             Engine.Step(.02f);
         }
 
-        [Fact]
-        public void AGameSavedMidOperationLoadsBackTheSameFleet()
+        [Theory]
+        [InlineData(Game.Modes.SANDBOX)]
+        [InlineData(Game.Modes.CAREER)]
+        [InlineData(Game.Modes.SCIENCE_SANDBOX)]
+        public void AGameSavedMidOperationLoadsBackTheSameFleet(Game.Modes mode)
         {
             var world = Helpers.Start();
+            HighLogic.CurrentGame.Mode = mode;
             World.Run(50);
             Operation before = Helpers.Operation;
             Load(HighLogic.CurrentGame.Save());
