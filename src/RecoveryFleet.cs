@@ -102,7 +102,7 @@ internal sealed class Ship {
     /// hull + 0.5 of target unless it is moving away. A vessel with no waypoint parks once it has
     /// arrived. A non-positive dt does nothing.
     /// </summary>
-    internal void Advance(Operation op, Settings s, Vector2 goal, Vector2 target, float capsule, float dt) {
+    internal void Advance(Operation op, Settings s, Vector2 goal, Vector2 target, float capsuleRadius, float dt) {
         if (dt <= 0) return;
         var to = goal - Point; float d = to.magnitude;
         float arrive = HasWaypoint ? 10 : 1.35f, accel = Tug ? .88f : 1.55f, brake = Tug ? 1.1f : 1.85f;
@@ -133,12 +133,12 @@ internal sealed class Ship {
         forward = Water.Rotate(forward, rotate).normalized;
         // Throttle from alignment: a dot of 0.1 or less (about 84° off) gives 0, and straight
         // ahead gives 1.
-        float pitch = Mathf.Clamp01((Vector2.Dot(forward, direction) - .1f) / .9f);
+        float throttle = Mathf.Clamp01((Vector2.Dot(forward, direction) - .1f) / .9f);
         // Speed from which braking still stops in time, at 80%. A boat with brake 1.85 at d = 10
         // gets sqrt(2·1.85·9.055) ≈ 5.79, times 0.8 ≈ 4.63, capped at peak.
-        float target2 = Mathf.Min(peak, Mathf.Sqrt(2 * brake * Mathf.Max(0, d - arrive * .7f)) * .8f);
+        float targetSpeed = Mathf.Min(peak, Mathf.Sqrt(2 * brake * Mathf.Max(0, d - arrive * .7f)) * .8f);
         // Final approach: without a waypoint, a vessel 2 m out targets at most 1.24.
-        if (!HasWaypoint) target2 = Mathf.Min(target2, .62f * d);
+        if (!HasWaypoint) targetSpeed = Mathf.Min(targetSpeed, .62f * d);
         // Looks ahead along the heading by the hull plus about one second of travel, never past
         // goal.
         Vector2 nose = Point + forward * Mathf.Min(d, hull + speed * 1.1f);
@@ -150,14 +150,14 @@ internal sealed class Ship {
             Vector2 veer = Water.Rotate(forward, Tug ? 35 : 52), test = Point + veer * (hull + 2);
             if (op.Clear(Point, test, this, s, hull) && op.Water.Corridor(Point, test, channel, s.depth, 4)) {
                 forward = Water.Rotate(forward, Mathf.Min(steering * dt * 1.8f, Tug ? 35 : 52)).normalized;
-                pitch = Mathf.Max(.35f, pitch);
+                throttle = Mathf.Max(.35f, throttle);
                 headingBlocked = !op.Clear(Point, Point + forward * (hull + 1), this, s, hull);
             }
         }
         // Coast ahead or an obstacle still in front brings the target speed to 0, and the vessel
         // brakes toward it.
-        target2 *= pitch * oceanSpeed * (headingBlocked ? 0 : 1);
-        speed = Mathf.MoveTowards(speed, target2, (speed > target2 ? brake : accel) * dt);
+        targetSpeed *= throttle * oceanSpeed * (headingBlocked ? 0 : 1);
+        speed = Mathf.MoveTowards(speed, targetSpeed, (speed > targetSpeed ? brake : accel) * dt);
         // drift eases toward the heading velocity, so vessels slide through turns. The boat's rate
         // of 4 responds faster than the tug's 2.6.
         drift = Vector2.Lerp(drift, forward * speed, 1 - Mathf.Exp(-dt * (Tug ? 2.6f : 4f)));
@@ -165,7 +165,7 @@ internal sealed class Ship {
         // Example: with capsule 10 and a boat hull of 5.6, gap is 16.1. A move counts as progress
         // if its segment stays that far from target, or if the vessel is already inside and moving
         // away.
-        float gap = capsule + hull + .5f, parkDistance = (Point - target).magnitude;
+        float gap = capsuleRadius + hull + .5f, parkDistance = (Point - target).magnitude;
         bool progress = Operation.SegmentDistance(target, Point, candidate) >= gap
             || (parkDistance < gap && (candidate - target).magnitude > parkDistance);
         // A move is taken only when it is clear and either the last probe found open water or a
@@ -207,11 +207,11 @@ internal sealed class Ship {
         float amount = s.rocking * (Tug ? .52f : 1.35f);
         float y = (Tug ? s.tugHeight : s.boatHeight) + waterSway * .17f * amount;
         Vector3 normal = (Vector3)water.Normal(Point);
-        Vector3 side = Vector3.ProjectOnPlane(water.Direction(forward), normal);
+        Vector3 heading = Vector3.ProjectOnPlane(water.Direction(forward), normal);
         // Falls back to world forward when the heading lies almost along the surface normal, so
         // LookRotation gets a usable direction.
-        if (side.sqrMagnitude < .01f) side = Vector3.ProjectOnPlane(Vector3.forward, normal);
-        Quaternion surface = Quaternion.LookRotation(side, normal);
+        if (heading.sqrMagnitude < .01f) heading = Vector3.ProjectOnPlane(Vector3.forward, normal);
+        Quaternion surface = Quaternion.LookRotation(heading, normal);
         float motion = Mathf.Clamp01(drift.magnitude / (Tug ? s.tugSpeed : s.boatSpeed));
         instance.transform.SetPositionAndRotation(water.Point(Point, y), surface);
         model.localScale = Vector3.one * scale;
@@ -480,7 +480,7 @@ internal sealed class SprayField : IDisposable {
         count = 0;
         Vector3 anchor = water.Point(Vector2.zero, 0);
         float range = settings.effectRange, rangeSq = range * range;
-        Vector3 camera_ = camera.transform.position;
+        Vector3 cameraPosition = camera.transform.position;
         if (settings.effects) {
             for (int index = 0; index < drops.Length; index++) {
                 ref var drop = ref drops[index];
@@ -492,7 +492,7 @@ internal sealed class SprayField : IDisposable {
                 // Airborne drops arc up and back as a half sine. Surface drops sit flat at 0.11.
                 float lift = drop.airborne ? Mathf.Sin(progress * Mathf.PI) * drop.height + .09f : .11f;
                 Vector3 world = water.Point(point, lift);
-                float distanceSq = (world - camera_).sqrMagnitude; if (distanceSq >= rangeSq) continue;
+                float distanceSq = (world - cameraPosition).sqrMagnitude; if (distanceSq >= rangeSq) continue;
                 // Fades out between 65% and 100% of the squared range, about 81% to 100% of the
                 // distance.
                 float visible = 1 - Mathf.InverseLerp(rangeSq * .65f, rangeSq, distanceSq);
@@ -509,7 +509,7 @@ internal sealed class SprayField : IDisposable {
         for (int index = 0; index < lampCount; index++) {
             var lamp = lamps[index];
             // Lamps grow with distance, from 1× at 25 m up to 6× at 150 m, so they stay visible.
-            float cameraDistance = (lamp.position - camera_).magnitude, apparent = lamp.size * Mathf.Clamp(cameraDistance * .04f, 1, 6);
+            float cameraDistance = (lamp.position - cameraPosition).magnitude, apparent = lamp.size * Mathf.Clamp(cameraDistance * .04f, 1, 6);
             Quad(lamp.position - anchor, camera.transform.right * apparent, camera.transform.up * apparent, lamp.color);
         }
         lampCount = 0;
