@@ -31,7 +31,7 @@ namespace RecoveryFleet
         /// Seconds left until the next terrain lookahead. It starts at zero, so the first Tick runs
         /// a lookahead at once.
         /// </summary>
-        private float checkHeight;
+        private float lookaheadTimer;
         /// <summary>
         /// Altitude target from the last lookahead. Altitude moves toward it, so it never changes
         /// in one step.
@@ -142,9 +142,9 @@ namespace RecoveryFleet
             Vector2 away = point - target;
             // The distance is floored at 0.01 so the division below stays finite when the aircraft
             // is exactly over the target.
-            float current = Mathf.Max(away.magnitude, 0.01f);
-            Vector2 radial = away / current;
-            if (!Patrolling && current < s.airOrbit + 23f)
+            float distance = Mathf.Max(away.magnitude, 0.01f);
+            Vector2 radial = away / distance;
+            if (!Patrolling && distance < s.airOrbit + 23f)
             {
                 Patrolling = true;
                 Debug.Log("[RecoveryFleet] Seahawk on station.");
@@ -152,16 +152,16 @@ namespace RecoveryFleet
             // Goes from 0 inside airOrbit+24 to 1 beyond airOrbit+155. With orbit 100 at 190 m, it
             // is (190−124)/131 ≈ 0.5. With airSpeed 40, the desired speed is 15.5+0.5·24.5 ≈ 27.8
             // m/s.
-            float outbound = Mathf.InverseLerp(s.airOrbit + 24f, s.airOrbit + 155f, current);
+            float outbound = Mathf.InverseLerp(s.airOrbit + 24f, s.airOrbit + 155f, distance);
             float desired = Mathf.Lerp(Mathf.Min(s.airSpeed, 15.5f), s.airSpeed, outbound);
-            Vector2 radialTurn = Water.Rotate(radial, 90f);
+            Vector2 tangent = Water.Rotate(radial, 90f);
             // Patrolling follows the tangent and corrects 0.044 per metre of orbit error, clamped
             // to −1.15…1.8. At 20 m outside the orbit it subtracts 0.88·radial and steers inward.
             // The approach aims at the target with a tangential bias of up to 0.65 near the orbit,
             // so it curves into the circle.
-            Vector2 direction = Patrolling ? (radialTurn - radial * Mathf.Clamp(
-                (current - s.airOrbit) * 0.044f, -1.15f, 1.8f)).normalized :
-                (-radial + radialTurn * (1f - outbound) * 0.65f).normalized;
+            Vector2 direction = Patrolling ? (tangent - radial * Mathf.Clamp(
+                (distance - s.airOrbit) * 0.044f, -1.15f, 1.8f)).normalized :
+                (-radial + tangent * (1f - outbound) * 0.65f).normalized;
             float steering = Vector2.SignedAngle(forward, direction);
             if (dt > 0)
             {
@@ -172,12 +172,12 @@ namespace RecoveryFleet
                 speed = Mathf.MoveTowards(speed, desired, 3.8f * dt);
                 // The 1−e^(−k·dt) factor makes the easing the same at any frame rate.
                 velocity = Vector2.Lerp(velocity, forward * speed, 1f - Mathf.Exp(-dt * 1.65f));
-                checkHeight -= dt;
+                lookaheadTimer -= dt;
                 // Every 0.45 s it looks ahead 0–184 m in 46 m steps and keeps 32 m above the
                 // terrain, never going below airHeight.
-                if (checkHeight <= 0)
+                if (lookaheadTimer <= 0)
                 {
-                    checkHeight = 0.45f;
+                    lookaheadTimer = 0.45f;
                     safeHeight = s.airHeight;
                     for (int step = 0; step <= 4; step++)
                         safeHeight = Mathf.Max(safeHeight, water.TerrainHeight(point + forward * step * 46f) + 32f);
@@ -200,19 +200,19 @@ namespace RecoveryFleet
             }
 
             Vector3 position = water.Point(point, altitude);
-            float distance = (camera.transform.position - position).sqrMagnitude;
+            float distanceSquared = (camera.transform.position - position).sqrMagnitude;
             // Squared distances are compared, so no square root is needed. Beyond viewRange the
             // object is hidden and not updated.
-            if (distance > s.viewRange * s.viewRange)
+            if (distanceSquared > s.viewRange * s.viewRange)
             {
                 Hide();
                 return;
             }
             if (instance == null)
             {
-                Models.Hull h = models.Helicopter();
+                Models.Hull hull = models.Helicopter();
                 instance = new GameObject("Recovery Fleet | Seahawk");
-                model = h.Attach(instance.transform, rotors);
+                model = hull.Attach(instance.transform, rotors);
                 sound = ShipSound.Source(instance, sounds.Get(6), 80f);
             }
             // After Hide, the existing object is turned back on instead of being rebuilt.
@@ -221,10 +221,10 @@ namespace RecoveryFleet
             Vector3 surface = water.Normal(point);
             // The heading is projected onto the plane of the local surface normal. If it lies
             // almost along the normal, world forward is used instead.
-            Vector3 vector = Vector3.ProjectOnPlane(water.Direction(forward), surface);
-            if (vector.sqrMagnitude < 0.01f)
-                vector = Vector3.ProjectOnPlane(Vector3.forward, surface);
-            instance.transform.SetPositionAndRotation(position, Quaternion.LookRotation(vector, surface));
+            Vector3 heading = Vector3.ProjectOnPlane(water.Direction(forward), surface);
+            if (heading.sqrMagnitude < 0.01f)
+                heading = Vector3.ProjectOnPlane(Vector3.forward, surface);
+            instance.transform.SetPositionAndRotation(position, Quaternion.LookRotation(heading, surface));
             // Scale, pitch and bank go on the inner model, so the root stays aligned with the
             // surface.
             model.localScale = Vector3.one * s.airScale;
@@ -235,11 +235,11 @@ namespace RecoveryFleet
                 rotors[1].localRotation = Quaternion.Euler(-rotorAngle * 5.2f, 0, 0);
             // Silent when muted, paused or beyond 800 m. Pitch goes from 0.92 to 1.09 with speed.
             // dt is floored at 0.016 so the volume still fades while paused.
-            float gain = s.mute || dt <= 0 || distance > 800f * 800f ? 0f : s.master * s.airAudio;
+            float gain = s.mute || dt <= 0 || distanceSquared > 800f * 800f ? 0f : s.master * s.airAudio;
             ShipSound.Channel(sound, gain, .92f + .17f * Mathf.Clamp01(speed / s.airSpeed), 1f - Mathf.Exp(-Mathf.Max(dt, .016f) * 4f));
             // Lights come on only when sunlight is below .06. Intensity is 0 at .06 and 1 at −.09,
             // so −0.015 gives 0.5.
-            if (s.lights && effects != null && sunlight < .06f && distance < s.effectRange * s.effectRange)
+            if (s.lights && effects != null && sunlight < .06f && distanceSquared < s.effectRange * s.effectRange)
                 effects.AirLights(model, Mathf.InverseLerp(.06f, -.09f, sunlight));
         }
         /// <summary>
