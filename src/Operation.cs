@@ -153,7 +153,7 @@ namespace RecoveryFleet
         /// </summary>
         private static float MeasureRadius(Vessel v)
         {
-            Vector3 center = (Vector3)v.GetWorldPos3D();
+            Vector3 center = v.GetWorldPos3D();
             Vector3 radial = (center - (Vector3)v.mainBody.position).normalized;
             float radius = 1f;
             foreach (Part part in v.parts)
@@ -271,7 +271,7 @@ namespace RecoveryFleet
         {
             float tugStop = Stop(settings, true);
             float boatStop = Stop(settings, false);
-            Vector2 awayFromCamera = (target - Water.Project((Vector3d)camera.transform.position)).normalized;
+            Vector2 awayFromCamera = (target - Water.Project(camera.transform.position)).normalized;
             // When the camera projects onto the target, or the result is NaN, an arbitrary fixed
             // direction is used instead.
             if (awayFromCamera.sqrMagnitude < .5f || float.IsNaN(awayFromCamera.x)) awayFromCamera = Vector2.up;

@@ -206,7 +206,7 @@ internal sealed class Ship {
         // Tugs rock at 0.52 of the rocking setting and boats at 1.35.
         float amount = s.rocking * (Tug ? .52f : 1.35f);
         float y = (Tug ? s.tugHeight : s.boatHeight) + waterSway * .17f * amount;
-        Vector3 normal = (Vector3)water.Normal(Point);
+        Vector3 normal = water.Normal(Point);
         Vector3 heading = Vector3.ProjectOnPlane(water.Direction(forward), normal);
         // Falls back to world forward when the heading lies almost along the surface normal, so
         // LookRotation gets a usable direction.
@@ -501,7 +501,7 @@ internal sealed class SprayField : IDisposable {
                 float curve = Mathf.Clamp01(progress * 10) * (1 - progress) * (1 - progress);
                 // Spray faces the camera. Foam lies on the surface, stretched along its heading.
                 Vector3 up = drop.airborne ? camera.transform.up : water.Direction(drop.forward);
-                Vector3 right = drop.airborne ? camera.transform.right : Vector3.Cross((Vector3)water.Normal(point), up);
+                Vector3 right = drop.airborne ? camera.transform.right : Vector3.Cross(water.Normal(point), up);
                 Quad(world - anchor, right * drop.width * (1 + progress * .75f), up * drop.length * (1 + progress * .48f),
                     new Color(.84f, .92f, .93f, visible * curve * drop.opacity));
             }
