@@ -8,7 +8,6 @@
  * drive the window and timing flags.
  */
 using System;
-using System.Collections.Generic;
 using KSP.UI.Screens;
 using UnityEngine;
 

@@ -8,9 +8,7 @@
  * or rewrite that prefix.
  */
 using System;
-using System.Runtime.CompilerServices;
 using UnityEngine;
-using Random = UnityEngine.Random;
 
 namespace RecoveryFleet
 {
