@@ -240,8 +240,8 @@ internal sealed class Ship {
 /// bad file stays null without being read again.
 /// </summary>
 internal sealed class SoundBank : IDisposable {
-    private readonly AudioClip[] clips = new AudioClip[7];
-    private readonly bool[] tried = new bool[7];
+    private readonly AudioClip[] clips = new AudioClip[Names.Length];
+    private readonly bool[] tried = new bool[Names.Length];
     internal AudioClip Get(int id) {
         if (tried[id]) return clips[id];
         tried[id] = true;
