@@ -57,7 +57,7 @@ namespace RecoveryFleet
                     int materialIndex = reader.ReadInt32();
                     // The vertex count is capped at 65535 because indices are read as 16-bit
                     // values.
-                    int vertexCount = ReadCount(reader, 65535);
+                    int vertexCount = ReadCount(reader, ushort.MaxValue);
                     int indexCount = ReadCount(reader, 1000000);
                     int flags = reader.ReadInt32();
                     Vector3 pivot = ReadVector(reader);
